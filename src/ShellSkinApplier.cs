@@ -38,6 +38,7 @@ namespace DysonShellSkin
         internal static void Init(ConfigFile cfg, ManualLogSource log)
         {
             _log = log;
+            SkinStore.Load();
 
             CfgPanelKey   = cfg.Bind("通用", "编辑模式热键", new KeyboardShortcut(KeyCode.D, KeyCode.LeftAlt),
                 "戴森球编辑界面内按 Alt+D 打开/关闭编辑面板");
@@ -156,7 +157,7 @@ namespace DysonShellSkin
 
         // 烘焙球面绕带:2048x1024 纹理,纬度带内的每行把图片内容区按带内位置纵向采样、
         // 横向铺满整条经线;带外填透明。
-        static Texture2D BakeEquirect(Texture2D src, out string info)
+        internal static Texture2D BakeEquirect(Texture2D src, out string info)
         {
             // Re-clamps to the config ranges and falls back to the defaults if Init has not run
             // yet.
