@@ -225,14 +225,14 @@ namespace DysonShellSkin
             // 自动:取「有效格数 = 半三角数」最大且 ≤ 上限者
             int maxCells = ShellSkinApplier.CfgMaxPaintCells != null ? ShellSkinApplier.CfgMaxPaintCells.Value : 200000;
             int best = -1; uint bestCells = 0;
-            // Automatic choice starts at mode 1; the cap is compared against submesh 0's index
-            // count halved.
+            // Automatic choice starts at mode 1; the cap is compared against submesh 0's cells:
+            // its index count over six (two triangles of three indices a cell).
             for (int m = 1; m < grids.Length; m++)
             {
                 Mesh g = grids[m];
                 if (g == null) continue;
                 uint cells;
-                try { cells = g.GetIndexCount(0) / 2u; } catch (Exception) { continue; }
+                try { cells = g.GetIndexCount(0) / 6u; } catch (Exception) { continue; }
                 if (cells == 0 || cells > (uint)maxCells) continue;
                 // 有效格数相等时取下标更大的
                 if (cells > bestCells || (cells == bestCells && m > best))
