@@ -181,10 +181,10 @@ namespace DysonShellSkin
                 // Uses the pixel centre as the band position. The Max only guards the division;
                 // the config ranges already keep vHi - vLo at least 20/180.
                 float si = ((y + 0.5f) / H - vLo) / Mathf.Max(1e-5f, (vHi - vLo));   // 0..1 带内
-                // si = 0 (the south edge of the band) samples crop.w, the top of the content, and
-                // si = 1 samples crop.y. The image therefore runs top to bottom from north down to
-                // south.
-                float sv = Mathf.Lerp(crop.w, crop.y, si);   // 带内位置 → 内容区纵向坐标
+                // si = 0 (the south edge of the band) samples crop.y, the bottom of the content, and
+                // si = 1 samples crop.w, the top. The image therefore runs top to bottom from north
+                // down to south.
+                float sv = Mathf.Lerp(crop.y, crop.w, si);   // 带内位置 → 内容区纵向坐标
                 for (int x = 0; x < W; x++)
                 {
                     // 横向 [0,1) → 内容区横向坐标
