@@ -383,6 +383,8 @@ namespace DysonShellSkin
             // path.
             UnityEngine.Object.Destroy(tex);
             SkinStore.GetOrCreate(starIndex, layerId).imagePath = path;
+            // Clearing isFrames sends Poll, OnLayerRefresh and the overlay down the picture branch.
+            SkinStore.GetOrCreate(starIndex, layerId).isFrames = false;
             // Must run after the path changes and before ApplyNow, or the old baked map would be
             // reused.
             InvalidateAssets(starIndex, layerId);
