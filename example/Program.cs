@@ -58,7 +58,7 @@ void Load(DysonSphereLayer saved)
     new DysonSphereLayer(sphere).Import(new BinaryReader(ms));
 }
 
-// 一帧:各组件 Update,游戏视图画壳面,OnGUI;面板开着时打印它显示的内容
+// 一帧:各组件 Update、OnGUI,再画游戏视图的壳面;面板开着时打印它显示的内容
 void Frame(bool print)
 {
     Application.RunFrame(() => renderer.DrawModels(ERenderPlace.Universe));

@@ -72,8 +72,8 @@ namespace UnityEngine
             Graphics.drawn.Clear();
             GUI.shown.Clear();
             foreach (var go in Object.FindObjectsOfType<GameObject>()) go.SendMessage("Update");
-            render();
             foreach (var go in Object.FindObjectsOfType<GameObject>()) go.SendMessage("OnGUI");
+            render();
             Input.keysDown.Clear();
         }
         // 游戏退出:销毁所有对象
