@@ -21,7 +21,7 @@ public class GalaxyData { public StarData[] stars; }
 
 public class StarData { public int index; }
 
-public enum ERenderPlace { Universe, Starmap, Dysonmap }
+public enum ERenderPlace { Universe, Starmap }
 
 public static class BuiltinConfig
 {
