@@ -141,12 +141,11 @@ namespace UnityEngine
         public static Quaternion identity => new Quaternion { w = 1 };
     }
 
-    // 替身只记下平移、旋转与缩放(宿主据缩放认出层的半径)
+    // 替身只记下缩放(宿主据此认出层的半径)
     public struct Matrix4x4
     {
-        public Vector3 position, lossyScale;
-        public Quaternion rotation;
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { position = pos, rotation = q, lossyScale = s };
+        public Vector3 lossyScale;
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { lossyScale = s };
     }
 
     public struct Color

@@ -90,11 +90,10 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader;
         public Texture mainTexture;
         public Color color = new Color(1f, 1f, 1f, 1f);
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; mainTexture = source.mainTexture; color = source.color; name = source.name; }
+        public Material(Shader shader) { name = shader.name; }
+        public Material(Material source) { mainTexture = source.mainTexture; color = source.color; name = source.name; }
     }
 
     public class Mesh : Object
