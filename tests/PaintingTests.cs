@@ -8,7 +8,7 @@ using static Tests.Game;
 
 namespace Tests
 {
-    // 配置文件里的涂装选项(10),以及图片方向、网格档位与图片替换帧序列(3, 9)
+    // 配置文件里的涂装选项,以及图片方向、网格档位与图片替换帧序列
     public class PaintingTests
     {
         static DysonSphereLayer Import(Game g, string pic)

@@ -9,7 +9,7 @@ using static Tests.Game;
 
 namespace Tests
 {
-    public class JobTests
+    public class PluginTests
     {
         static readonly MethodBase[] Patched =
         {
@@ -19,7 +19,7 @@ namespace Tests
 
         static bool IsPainted(DysonSphereLayer layer) => Painted(layer).Length > 0;
 
-        [Fact] // 1
+        [Fact]
         public void Load_KeepsControllerAndPatchesFourMethods()
         {
             using (var g = new Game())
@@ -30,7 +30,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 2, 3
+        [Fact]
         public void Panel_ImportsPictureToChosenLayer()
         {
             using (var g = new Game())
@@ -56,7 +56,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 3
+        [Fact]
         public void ImportPicture_SaysWhyAFileIsRefused()
         {
             using (var g = new Game())
@@ -72,7 +72,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 4
+        [Fact]
         public void Frames_PlayInALoopOnTheOverlay()
         {
             using (var g = new Game())
@@ -90,7 +90,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 5
+        [Fact]
         public void Overlay_DrawsBakedMapAtConfiguredOpacity()
         {
             using (var g = new Game("[高清叠加]\n不透明度 = 0.5\n"))
@@ -108,7 +108,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 6, 7, 8
+        [Fact]
         public void Panel_RemovesRepaintsAndClearsSkins()
         {
             using (var g = new Game())
@@ -139,7 +139,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 9
+        [Fact]
         public void Skins_ComeBackInTheNextRun()
         {
             string dir, folder;
@@ -167,7 +167,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 9
+        [Fact]
         public void StoredSkins_ReachNewLayersAndPolledLayers()
         {
             using (var g = new Game())
@@ -184,7 +184,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 11
+        [Fact]
         public void Unload_StopsTheOverlayAndRemovesThePatches()
         {
             var g = new Game();
