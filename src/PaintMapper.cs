@@ -55,7 +55,7 @@ namespace DysonShellSkin
 
             // 方向源探测:uv / 法线 / 顶点位置
             int dirSrc = DetectDirSource(grid, verts, nrms, uvs);
-            LastDirSource = dirSrc == 2 ? "uv" : dirSrc == 1 ? "normal" : "position";
+            LastDirSource = DirSourceName(dirSrc);
 
             // Files are overwritten per mode, so a debug dump of the chosen grid replaces its
             // first-call dump.
@@ -184,24 +184,24 @@ namespace DysonShellSkin
             bool hasUV = uvs != null && uvs.Length == verts.Length;
             bool hasN = nrms != null && nrms.Length == verts.Length;
 
-            float maxY = 0f, maxLen = 0f;
+            float uvCover = 0f, maxNormalY = 0f;
             // About 500 vertices are sampled; 12000 vertices give stride 24.
             int stride = Mathf.Max(1, verts.Length / 500);
             for (int i = 0; i < verts.Length; i += stride)
             {
-                if (hasUV) { float o = Mathf.Abs(uvs[i].y - 0.5f) * 2f; if (o > maxY) maxY = o; }
-                if (hasN) { float y = Mathf.Abs(nrms[i].y); if (y > maxLen) maxLen = y; }
+                if (hasUV) { float o = Mathf.Abs(uvs[i].y - 0.5f) * 2f; if (o > uvCover) uvCover = o; }
+                if (hasN) { float y = Mathf.Abs(nrms[i].y); if (y > maxNormalY) maxNormalY = y; }
             }
             int src;
             // UV counts as latitude/longitude only if some sampled V reaches within 0.05 of 0 or
             // 1.
-            if (hasUV && maxY >= 0.9f) src = 2;          // uv: 经纬度
-            else if (hasN && maxLen >= 0.85f) src = 1;   // 法线: 壳面径向
-            else src = 0;                                // 顶点: 任意
-            DysonShellSkinPlugin.Log?.LogInfo($"涂装方向来源探测: 选择={LastDirSourceOf(src)} (uv覆盖={maxY:0.00}, 法线max|y|={maxLen:0.00})");
+            if (hasUV && uvCover >= 0.9f) src = 2;          // uv: 经纬度
+            else if (hasN && maxNormalY >= 0.85f) src = 1;  // 法线: 壳面径向
+            else src = 0;                                   // 顶点: 任意
+            DysonShellSkinPlugin.Log?.LogInfo($"涂装方向来源探测: 选择={DirSourceName(src)} (uv覆盖={uvCover:0.00}, 法线max|y|={maxNormalY:0.00})");
             return src;
         }
-        private static string LastDirSourceOf(int src) { return src == 2 ? "uv" : src == 1 ? "normal" : "position"; }
+        private static string DirSourceName(int src) { return src == 2 ? "uv" : src == 1 ? "normal" : "position"; }
 
         /// <summary>
         /// Any mode outside 0..3 is shown as "?".
