@@ -382,9 +382,10 @@ namespace DysonShellSkin
             // This load only validates the file. The baked map is built lazily from the stored
             // path.
             UnityEngine.Object.Destroy(tex);
-            SkinStore.GetOrCreate(starIndex, layerId).imagePath = path;
+            var rec = SkinStore.GetOrCreate(starIndex, layerId);
+            rec.imagePath = path;
             // Clearing isFrames sends Poll, OnLayerRefresh and the overlay down the picture branch.
-            SkinStore.GetOrCreate(starIndex, layerId).isFrames = false;
+            rec.isFrames = false;
             // Must run after the path changes and before ApplyNow, or the old baked map would be
             // reused.
             InvalidateAssets(starIndex, layerId);
